@@ -10,6 +10,7 @@ namespace Evrador
     {
         private Process worker;
         private bool stopping;
+        private readonly object sync = new object();
 
         public EvradorSecureService()
         {
@@ -25,48 +26,60 @@ namespace Evrador
 
         private void StartWorker()
         {
-            if (stopping) return;
-            string executable = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "Evrador Secure Servidor.exe"));
-            if (!File.Exists(executable))
+            lock (sync)
             {
-                throw new FileNotFoundException("Executável do Evrador não encontrado.", executable);
-            }
-
-            ProcessStartInfo psi = new ProcessStartInfo(executable, "--evrador-service");
-            // Must be false, or the environment variable set below is not passed to the child.
-            psi.UseShellExecute = false;
-            psi.CreateNoWindow = true;
-            psi.WorkingDirectory = Path.GetDirectoryName(executable);
-            psi.EnvironmentVariables["EVRADOR_WINDOWS_SERVICE"] = "1";
-            worker = Process.Start(psi);
-            // Without this, Exited is never raised and no restart happens.
-            worker.EnableRaisingEvents = true;
-            worker.Exited += new EventHandler(delegate
-            {
-                // Kill in OnStop also raises Exited, so this check keeps a deliberate stop from
-                // scheduling a restart.
                 if (stopping) return;
-                ThreadPool.QueueUserWorkItem(delegate
+                string executable = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "Evrador Secure Servidor.exe"));
+                if (!File.Exists(executable))
                 {
-                    Thread.Sleep(5000);
-                    // An exception escaping a thread-pool item would end the whole service
-                    // process, so failures are logged and retrying stops.
-                    try { StartWorker(); } catch (Exception ex) { EventLog.WriteEntry(ServiceName, ex.ToString(), EventLogEntryType.Error); }
+                    throw new FileNotFoundException("Executável do Evrador não encontrado.", executable);
+                }
+
+                ProcessStartInfo psi = new ProcessStartInfo(executable, "--evrador-service");
+                // Must be false, or the environment variable set below is not passed to the child.
+                psi.UseShellExecute = false;
+                psi.CreateNoWindow = true;
+                psi.WorkingDirectory = Path.GetDirectoryName(executable);
+                psi.EnvironmentVariables["EVRADOR_WINDOWS_SERVICE"] = "1";
+                if (worker != null) worker.Dispose();
+                worker = new Process();
+                worker.StartInfo = psi;
+                // Without this, Exited is never raised and no restart happens; it and the handler are set
+                // before Start, so a worker that exits at once is still restarted.
+                worker.EnableRaisingEvents = true;
+                worker.Exited += new EventHandler(delegate
+                {
+                    // Kill in OnStop also raises Exited, so this check keeps a deliberate stop from
+                    // scheduling a restart.
+                    if (stopping) return;
+                    ThreadPool.QueueUserWorkItem(delegate
+                    {
+                        Thread.Sleep(5000);
+                        // An exception escaping a thread-pool item would end the whole service
+                        // process, so failures are logged and retrying stops.
+                        try { StartWorker(); } catch (Exception ex) { EventLog.WriteEntry(ServiceName, ex.ToString(), EventLogEntryType.Error); }
+                    });
                 });
-            });
+                worker.Start();
+            }
         }
 
         protected override void OnStop()
         {
-            stopping = true;
-            try
+            // Taken with StartWorker, so a restart already past its stopping check ends before the kill.
+            lock (sync)
             {
-                if (worker != null && !worker.HasExited)
+                stopping = true;
+                try
                 {
-                    worker.Kill();
+                    if (worker != null && !worker.HasExited)
+                    {
+                        worker.Kill();
+                    }
                 }
+                catch { }
+                if (worker != null) worker.Dispose();
             }
-            catch { }
         }
 
         public static void Main(string[] args)
