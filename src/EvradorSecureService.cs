@@ -47,7 +47,7 @@ namespace Evrador
                 // Without this, Exited is never raised and no restart happens; it and the handler are set
                 // before Start, so a worker that exits at once is still restarted.
                 worker.EnableRaisingEvents = true;
-                worker.Exited += new EventHandler(delegate
+                worker.Exited += delegate
                 {
                     // Kill in OnStop also raises Exited, so this check keeps a deliberate stop from
                     // scheduling a restart.
@@ -59,7 +59,7 @@ namespace Evrador
                         // process, so failures are logged and retrying stops.
                         try { StartWorker(); } catch (Exception ex) { EventLog.WriteEntry(ServiceName, ex.ToString(), EventLogEntryType.Error); }
                     });
-                });
+                };
                 worker.Start();
             }
         }
